@@ -20,12 +20,13 @@ namespace HardwareCheck {
                 HttpListenerContext context = listener.GetContext();
                 int status = 200;
                 string answer;
-                if (context.Request.HttpMethod != "POST" || context.Request.Url.AbsolutePath != "/api/scan") {
+                HttpListenerRequest request = context.Request;
+                if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/api/scan") {
                     status = 404;
                     answer = "{\"error\": \"not found\"}";
                 } else {
                     string body;
-                    using (var r = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
+                    using (var r = new StreamReader(request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
                     object scan = null;
                     try { scan = new JavaScriptSerializer().DeserializeObject(body); } catch (Exception) { }
                     if (scan is Dictionary<string, object>) {

@@ -43,7 +43,8 @@ namespace System.Management {
             var instances = ((IEnumerable)found).Cast<Dictionary<string, object>>().ToList();
             foreach (string name in names)
                 if (instances.Count > 0 && !instances.Any(i => i.ContainsKey(name)))
-                    throw new InvalidOperationException("Invalid query: no " + name + " in " + m.Groups[2].Value);
+                    throw new InvalidOperationException(
+                        "Invalid query: no " + name + " in " + m.Groups[2].Value);
             foreach (var instance in instances)
                 yield return new ManagementBaseObject(names.ToDictionary(n => n, n => {
                     object v;
@@ -62,7 +63,8 @@ namespace System.Management {
         public static DateTime ToDateTime(string dmtf) {
             Match m = Regex.Match(dmtf, @"^(\d{14})\.(\d{6})([+-]\d{3})$");
             if (!m.Success) throw new ArgumentOutOfRangeException("dmtf", dmtf);
-            DateTime utc = DateTime.ParseExact(m.Groups[1].Value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture)
+            DateTime utc = DateTime
+                .ParseExact(m.Groups[1].Value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture)
                 .AddTicks(long.Parse(m.Groups[2].Value) * 10)
                 .AddMinutes(-int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture));
             return DateTime.SpecifyKind(utc, DateTimeKind.Utc).ToLocalTime();
