@@ -14,7 +14,8 @@ namespace CytaLin {
 
         [Fact]
         public void EscapesStrings() {
-            Assert.Equal("\"q\\\" b\\\\ \\n\\r\\t \\u0001 \\u00e9\"", Json.Write("q\" b\\ \n\r\t \u0001 \u00e9", false));
+            Assert.Equal("\"q\\\" b\\\\ \\n\\r\\t \\u0001 \\u00e9\"",
+                         Json.Write("q\" b\\ \n\r\t \u0001 \u00e9", false));
         }
 
         [Fact]
@@ -23,7 +24,8 @@ namespace CytaLin {
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try {
                 Assert.Equal("[15.9,2,0.123,7,17179869184,null,true,false,\"1.5\",\"4000000000\"]",
-                             Json.Write(new object[] { 15.9, 2.0, 0.12345, 7, 17179869184L, null, true, false, 1.5f, 4000000000u }, false));
+                             Json.Write(new object[] {
+                                 15.9, 2.0, 0.12345, 7, 17179869184L, null, true, false, 1.5f, 4000000000u }, false));
             } finally {
                 System.Threading.Thread.CurrentThread.CurrentCulture = old;
             }

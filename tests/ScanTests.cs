@@ -56,12 +56,12 @@ namespace CytaLin {
             var storage = (Dictionary<string, object>)specs["storage"];
             Assert.True((double)storage["total_gb"] >= (double)storage["free_gb"]);
             specs.Remove("storage");
-            Assert.Equal(("{'cpu':{'name':'Intel(R) Core(TM) i7-12700K','cores':12,'threads':20,'max_mhz':3600}," +
+            Assert.Equal("{'cpu':{'name':'Intel(R) Core(TM) i7-12700K','cores':12,'threads':20,'max_mhz':3600}," +
                           "'ram_gb':31.9,'ram':{'sticks':2,'speed_mhz':3200,'rated_mhz':3200,'type':'DDR4'}," +
                           "'gpus':[{'name':'NVIDIA GeForce RTX 3070','vram_gb':8,'driver_version':'31.0.15.3623'," +
                           "'driver_date':'2023-06-13'}],'os':{'name':'Windows 11 Pro','build':'22631'}," +
-                          "'display':{'width':2560,'height':1440,'refresh_hz':165},'device_type':'desktop'}")
-                         .Replace('\'', '"'), Json.Write(specs, false));
+                          "'display':{'width':2560,'height':1440,'refresh_hz':165},'device_type':'desktop'}",
+                         Json.Write(specs, false).Replace('"', '\''));
         }
 
         [Fact]
@@ -77,7 +77,8 @@ namespace CytaLin {
                 {'Name': 'AMD Radeon RX 6800', 'AdapterRAM': 4293918720, 'DriverDate': '2023-06-13'},
                 {'Name': 'Intel(R) UHD Graphics', 'AdapterRAM': 1073741824},
                 {'Name': 'Unknown', 'AdapterRAM': 0}]}";
-            Assert.Equal("[{'name':'NVIDIA GeForce RTX 4090','vram_gb':24,'driver_version':'1','driver_date':'2023-06-13'}," +
+            Assert.Equal("[{'name':'NVIDIA GeForce RTX 4090','vram_gb':24,'driver_version':'1'," +
+                         "'driver_date':'2023-06-13'}," +
                          "{'name':'AMD Radeon RX 6800','vram_gb':16,'driver_version':'','driver_date':''}," +
                          "{'name':'Intel(R) UHD Graphics','vram_gb':1,'driver_version':'','driver_date':''}," +
                          "{'name':'Unknown','vram_gb':null,'driver_version':'','driver_date':''}]",
@@ -88,13 +89,16 @@ namespace CytaLin {
         [Fact]
         public void Ram() {
             Assert.Equal("{'sticks':2,'speed_mhz':4400,'rated_mhz':5600,'type':'DDR5'}", Scan("ram",
-                "{'Win32_PhysicalMemory': [{'Capacity': 8, 'Speed': 4800, 'ConfiguredClockSpeed': 4400, 'SMBIOSMemoryType': 34}," +
+                "{'Win32_PhysicalMemory': [" +
+                "{'Capacity': 8, 'Speed': 4800, 'ConfiguredClockSpeed': 4400, 'SMBIOSMemoryType': 34}," +
                 "{'Speed': 5600, 'ConfiguredClockSpeed': 0, 'SMBIOSMemoryType': 34}]}"));
             // No ConfiguredClockSpeed: the query is retried without it.
             Assert.Equal("{'sticks':2,'speed_mhz':1333,'rated_mhz':1600,'type':'DDR3'}", Scan("ram",
-                "{'Win32_PhysicalMemory': [{'Capacity': 8, 'Speed': 1600, 'SMBIOSMemoryType': 24}, {'Speed': 1333, 'SMBIOSMemoryType': 24}]}"));
+                "{'Win32_PhysicalMemory': [{'Capacity': 8, 'Speed': 1600, 'SMBIOSMemoryType': 24}," +
+                "{'Speed': 1333, 'SMBIOSMemoryType': 24}]}"));
             Assert.Equal("{'sticks':1,'speed_mhz':800,'rated_mhz':800,'type':''}", Scan("ram",
-                "{'Win32_PhysicalMemory': [{'Capacity': 8, 'Speed': 800, 'ConfiguredClockSpeed': 800, 'SMBIOSMemoryType': 22}]}"));
+                "{'Win32_PhysicalMemory': [" +
+                "{'Capacity': 8, 'Speed': 800, 'ConfiguredClockSpeed': 800, 'SMBIOSMemoryType': 22}]}"));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace System.Management {
         // Runs when enumerated, as WMI does: the repository is read at each query.
         public IEnumerable<ManagementBaseObject> Get() {
             Match m = Regex.Match(wql, @"^SELECT (.+) FROM (\w+)$", RegexOptions.IgnoreCase);
-            string[] names = m.Groups[1].Value.Split(',').Select(n => n.Trim()).ToArray();
+            string[] names = m.Groups[1].Value.Split(',');
             string path = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
             if (string.IsNullOrEmpty(path)) yield break;
             var repository = (Dictionary<string, object>)new JavaScriptSerializer()
