@@ -304,7 +304,7 @@ namespace CytaLin {
             req.ContentLength = body.Length;
             using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
             try {
-                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (WebResponse resp = req.GetResponse())
                 using (var r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     return new JavaScriptSerializer().DeserializeObject(r.ReadToEnd())
                            as Dictionary<string, object>;
