@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 
 namespace CytaLin {
@@ -20,14 +22,14 @@ namespace CytaLin {
 
         [Fact]
         public void WritesScalars() {
-            var old = System.Threading.Thread.CurrentThread.CurrentCulture;
-            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            var old = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try {
                 Assert.Equal("[15.9,2,0.123,7,17179869184,null,true,false,\"1.5\",\"4000000000\"]",
                              Json.Write(new object[] {
                                  15.9, 2.0, 0.12345, 7, 17179869184L, null, true, false, 1.5f, 4000000000u }, false));
             } finally {
-                System.Threading.Thread.CurrentThread.CurrentCulture = old;
+                Thread.CurrentThread.CurrentCulture = old;
             }
         }
     }
